@@ -48,6 +48,11 @@ internal class Program
             Environment.Exit(0);
         }
 
+        Run(args);
+    }
+
+    internal static void Run(string[] args)
+    {
         // Validate OMT libraries before anything else
             var baseDir = AppContext.BaseDirectory;
             var omtDll = Path.Combine(baseDir, "libomtnet.dll");
@@ -73,64 +78,7 @@ internal class Program
                 Console.ResetColor();
             }
 
-            var builder = WebApplication.CreateBuilder(args);
-            // Optional, so the server starts without the file and the discovery server setting
-            // stays unset.
-            builder.Configuration.AddJsonFile("appsettings.json", optional: true);
-
-            // Bound to loopback only. The tray text, banner and OpenBrowser repeat this port, so
-            // change them together.
-            builder.WebHost.UseUrls("http://localhost:5280");
-
-            // Singletons, so one discovery timer and one hub are shared by every request.
-            builder.Services.AddSingleton<DiscoveryService>();
-            builder.Services.AddSingleton<ReceiverService>();
-            builder.Services.AddSingleton<WebSocketHub>();
-
-            builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
-                .AllowAnyOrigin()
-                .AllowAnyMethod()
-                .AllowAnyHeader()));
-
-            var app = builder.Build();
-
-            app.UseCors();
-
-            app.UseDefaultFiles();
-            app.UseStaticFiles(new StaticFileOptions
-            {
-                OnPrepareResponse = ctx =>
-                {
-                    // Static UI files are never cached, so the browser picks up changed files
-                    // without a hard refresh.
-                    ctx.Context.Response.Headers["Cache-Control"] = "no-cache, no-store, must-revalidate";
-                    ctx.Context.Response.Headers["Pragma"] = "no-cache";
-                }
-            });
-
-            // UseWebSockets has to come before the /ws map. The 30-second ping keeps idle sockets
-            // from being dropped.
-            app.UseWebSockets(new WebSocketOptions
-            {
-                KeepAliveInterval = TimeSpan.FromSeconds(30)
-            });
-
-            app.Map("/ws", async (HttpContext ctx, WebSocketHub hub) =>
-            {
-                if (!ctx.WebSockets.IsWebSocketRequest)
-                {
-                    ctx.Response.StatusCode = 400;
-                    await ctx.Response.WriteAsync("WebSocket connection required");
-                    return;
-                }
-
-                // The socket is disposed when HandleAsync returns, so the hub has to finish with
-                // it before returning.
-                using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-                await hub.HandleAsync(ctx, ws);
-            });
-
-            app.MapAllEndpoints();
+            var app = BuildApp(args);
 
             var logger = app.Services.GetRequiredService<ILogger<Program>>();
             logger.LogInformation("");
@@ -191,7 +139,7 @@ internal class Program
                 Name = "TrayThread"
             };
             // Has to be set before Start, because NotifyIcon and its menu need an STA thread.
-            trayThread.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) trayThread.SetApartmentState(ApartmentState.STA);
             trayThread.Start();
 
             // Auto-open browser shortly after startup
@@ -205,6 +153,69 @@ internal class Program
 
             app.Run();
         }
+
+    internal static WebApplication BuildApp(string[] args)
+    {
+            var builder = WebApplication.CreateBuilder(args);
+            // Optional, so the server starts without the file and the discovery server setting
+            // stays unset.
+            builder.Configuration.AddJsonFile("appsettings.json", optional: true);
+
+            // Bound to loopback only. The tray text, banner and OpenBrowser repeat this port, so
+            // change them together.
+            builder.WebHost.UseUrls("http://localhost:5280");
+
+            // Singletons, so one discovery timer and one hub are shared by every request.
+            builder.Services.AddSingleton<DiscoveryService>();
+            builder.Services.AddSingleton<ReceiverService>();
+            builder.Services.AddSingleton<WebSocketHub>();
+
+            builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
+                .AllowAnyOrigin()
+                .AllowAnyMethod()
+                .AllowAnyHeader()));
+
+            var app = builder.Build();
+
+            app.UseCors();
+
+            app.UseDefaultFiles();
+            app.UseStaticFiles(new StaticFileOptions
+            {
+                OnPrepareResponse = ctx =>
+                {
+                    // Static UI files are never cached, so the browser picks up changed files
+                    // without a hard refresh.
+                    ctx.Context.Response.Headers["Cache-Control"] = "no-cache, no-store, must-revalidate";
+                    ctx.Context.Response.Headers["Pragma"] = "no-cache";
+                }
+            });
+
+            // UseWebSockets has to come before the /ws map. The 30-second ping keeps idle sockets
+            // from being dropped.
+            app.UseWebSockets(new WebSocketOptions
+            {
+                KeepAliveInterval = TimeSpan.FromSeconds(30)
+            });
+
+            app.Map("/ws", async (HttpContext ctx, WebSocketHub hub) =>
+            {
+                if (!ctx.WebSockets.IsWebSocketRequest)
+                {
+                    ctx.Response.StatusCode = 400;
+                    await ctx.Response.WriteAsync("WebSocket connection required");
+                    return;
+                }
+
+                // The socket is disposed when HandleAsync returns, so the hub has to finish with
+                // it before returning.
+                using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+                await hub.HandleAsync(ctx, ws);
+            });
+
+            app.MapAllEndpoints();
+            return app;
+    }
 
         internal static void OpenBrowser()
         {
