@@ -59,6 +59,7 @@ public sealed class WebSocketHub : IDisposable
         _receiver = receiver;
 
         _discovery.SourcesChanged += list => BroadcastJson("sources_updated", list);
+        _receiver.VideoFrame      += (id, jpeg) => SendVideoFrame(id, jpeg);
         _receiver.AudioData       += (id, pcm, sr, ch, spc) => SendAudioData(id, pcm, sr, ch, spc);
         _receiver.AudioLevels     += (id, lvl) => BroadcastJson("audio_levels", new { sourceId = id, levels = lvl });
         _receiver.StatsUpdated    += (id, s)  => BroadcastJson("stats", s);
