@@ -128,21 +128,21 @@ public sealed class ReceiverService : IDisposable
     private void ReceiveLoop(Session s, libomtnet.OMTReceive receiver, libomtnet.OMTFrameType types)
     {
         var frame = new libomtnet.OMTMediaFrame();
-        long frames = 0, lastTick = Environment.TickCount64;
+        long lastVideoFrames = 0, lastTick = Environment.TickCount64;
         while (!s.Stopping)
         {
             try
             {
                 if (receiver.Receive(types, 100, ref frame))
                 {
-                    if (frame.Type == libomtnet.OMTFrameType.Video) { frames++; OnVideo(s, ref frame); }
+                    if (frame.Type == libomtnet.OMTFrameType.Video) OnVideo(s, ref frame);
                     else if (frame.Type == libomtnet.OMTFrameType.Audio) OnAudio(s, ref frame);
                 }
                 var elapsed = Environment.TickCount64 - lastTick;
                 if (elapsed >= 1000)
                 {
-                    s.Fps = Math.Round(frames * 1000.0 / elapsed, 1);
-                    frames = 0;
+                    s.Fps = Math.Round((s.VideoFrames - lastVideoFrames) * 1000.0 / elapsed, 1);
+                    lastVideoFrames = s.VideoFrames;
                     lastTick += elapsed;
                     StatsUpdated?.Invoke(s.Id, Stats(s));
                 }
