@@ -70,8 +70,8 @@ public sealed class OMTDiscovery
         if (!Uri.TryCreate(_server, UriKind.Absolute, out var uri)) return found;
         try
         {
-            using var client = new TcpClient();
-            if (!client.ConnectAsync(uri.Host, uri.Port).Wait(1000)) return found;
+            // A blocking connect: waiting on ConnectAsync from a busy thread pool could time out.
+            using var client = new TcpClient(uri.Host, uri.Port);
             using var reader = new StreamReader(client.GetStream());
             while (reader.ReadLine() is { } line)
             {
@@ -79,7 +79,7 @@ public sealed class OMTDiscovery
                 found[parts[1]] = (uri.Host, int.Parse(parts[0]));
             }
         }
-        catch (Exception e) when (e is SocketException or IOException or AggregateException) { }
+        catch (Exception e) when (e is SocketException or IOException) { }
         return found;
     }
 }
