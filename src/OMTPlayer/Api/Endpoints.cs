@@ -77,7 +77,8 @@ public static class Endpoints
                 // Drain stale frames so we always push the newest one
                 while (frameQueue.Count >= 3)
                     frameQueue.TryTake(out _);
-                frameQueue.TryAdd(jpeg);
+                // The request may end between the check above and this add.
+                try { frameQueue.TryAdd(jpeg); } catch (InvalidOperationException) { }
             }
 
             recv.VideoFrame += OnFrame;

@@ -45,7 +45,7 @@ public sealed class WebSocketHub : IDisposable
                 using var cts = new CancellationTokenSource(2000);
                 await Socket.SendAsync(new ArraySegment<byte>(data), type, true, cts.Token);
             }
-            catch (OperationCanceledException) { /* client is slow — frame drop is fine */ }
+            catch (OperationCanceledException) { /* stalled 2 s: cancelling aborts the socket, and the next broadcast drops the client */ }
             finally { _sendLock.Release(); }
         }
 

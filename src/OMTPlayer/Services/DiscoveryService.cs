@@ -124,9 +124,10 @@ public sealed class DiscoveryService : IDisposable
                 changed = true;
                 _logger.LogInformation("Source found: {Name}", addr);
             }
-            else
+            else if (!_sources[id].IsAvailable)
             {
                 _sources[id].IsAvailable = true;
+                changed = true;
             }
         }
 
