@@ -6,9 +6,7 @@ public enum ColorSpace { BT601, BT709, BT2020 }
 public enum FrameType
 {
     Video    = 1,
-
     Audio    = 2,
-
     Metadata = 4,
 }
 

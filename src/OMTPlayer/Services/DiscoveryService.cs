@@ -2,7 +2,6 @@ using OMTPlayer.Models;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 
-
 namespace OMTPlayer.Services;
 
 /// <summary>
