@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using OMTPlayer.Models;
 using OMTPlayer.Services;
@@ -75,7 +74,7 @@ public static class Endpoints
             {
                 if (sid != id || frameQueue.IsAddingCompleted) return;
                 // Drain stale frames so we always push the newest one
-                while (frameQueue.Count >= 3)
+                while (frameQueue.Count >= frameQueue.BoundedCapacity)
                     frameQueue.TryTake(out _);
                 // The request may end between the check above and this add.
                 try { frameQueue.TryAdd(jpeg); } catch (InvalidOperationException) { }
@@ -114,7 +113,7 @@ public static class Endpoints
                 return;
             }
 
-            var tcs = new System.Threading.Tasks.TaskCompletionSource<byte[]>();
+            var tcs = new TaskCompletionSource<byte[]>();
             using var cts = new CancellationTokenSource(5000);
             cts.Token.Register(() => tcs.TrySetCanceled());
 
@@ -131,7 +130,7 @@ public static class Endpoints
                 ctx.Response.Headers.CacheControl = "no-cache";
                 await ctx.Response.Body.WriteAsync(jpeg);
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 ctx.Response.StatusCode = 504;
                 await ctx.Response.WriteAsync("Timeout");
